@@ -53,12 +53,15 @@ namespace FreightTrain.Launcher
             finally { if (once != null) once.Dispose(); }
         }
 
+        /// <summary>The install folder.</summary>
+        public static string Home(Options opt) { return opt.Root ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FreightTrain"); }
+
         /// <summary>
         /// Logs the error, tells the user unless --auto was given, and always exits with code 3.
         /// </summary>
         static void Crash(Options opt, Exception e)
         {
-            string root = opt.Root ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FreightTrain");
+            string root = Home(opt);
             // Errors while logging are swallowed so the message and the exit still happen.
             try { Directory.CreateDirectory(root); File.AppendAllText(Path.Combine(root, "launcher.log"), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "  CRASH " + e + Environment.NewLine); } catch { }
             if (opt.Auto == null) MessageBox.Show("The launcher ran into a problem and has to close.\n\n" + (e != null ? e.Message : "") + "\n\nDetails: " + Path.Combine(root, "launcher.log"), WindowTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);

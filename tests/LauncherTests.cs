@@ -1,0 +1,103 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace FreightTrain.Launcher.Tests
+{
+    public class ParseTests
+    {
+        static Manifest Parse(string json) { return Manifest.Parse(json.Replace('\'', '"'), new Uri("http://h/feed/manifest.json")); }
+
+        [Fact]
+        public void PartsSkipNonObjectsAndMustAddUpToSize()
+        {
+            Manifest m = Parse("{'version':'1','file':'g','size':1000,'parts':[{'file':'a','size':400},7,{'file':'b','size':600}]}");
+            Assert.Equal(new[] { "a", "b" }, m.Parts.ConvertAll(p => p.File));
+            Assert.Equal("http://h/feed/a", m.Resolve("a").AbsoluteUri);
+            Assert.Contains("don't add up", Assert.ThrowsAny<Exception>(() => Parse("{'version':'1','file':'g','size':999,'parts':[{'file':'a','size':400},{'file':'b','size':600}]}")).Message);
+            Assert.Contains("don't add up", Assert.ThrowsAny<Exception>(() => Parse("{'size':1,'parts':[{'file':'a','size':2}]}")).Message);
+        }
+
+        [Fact]
+        public void VersionAndFileAreRequired()
+        {
+            Assert.ThrowsAny<Exception>(() => Parse("{'file':'g'}"));
+            Assert.ThrowsAny<Exception>(() => Parse("{'version':'1'}"));
+            Assert.ThrowsAny<Exception>(() => Parse("{'version':'1','file':"));
+        }
+
+        [Fact]
+        public void NotesAndLauncherEntry()
+        {
+            Manifest m = Parse("{'version':'1','file':'g','notes':'ab'}");
+            Assert.Empty(m.Notes);
+            Assert.Null(m.LauncherVersion);
+            m = Parse("{'version':'1','file':'g','notes':['a','b'],'launcher':{'version':'2.0','file':'l.exe','sha256':'ff'}}");
+            Assert.Equal(new[] { "a", "b", "2.0", "l.exe", "ff" }, new[] { m.Notes[0], m.Notes[1], m.LauncherVersion, m.LauncherFile, m.LauncherSha256 });
+        }
+
+        [Fact]
+        public void OptionsSkipUnknownAndKeepRaw()
+        {
+            string[] a = { "--x", "--feed", "F", "--root", "r", "--auto", "play", "--shot", "s", "--shot-progress", "p", "--no-self-update", "--updated" };
+            Options o = Options.Parse(a);
+            Assert.Equal(new[] { "F", Path.GetFullPath("r"), "play", "s", "p" }, new[] { o.Feed, o.Root, o.Auto, o.Shot, o.ShotProgress });
+            Assert.True(o.NoSelfUpdate && o.Updated && o.Raw == a);
+            Assert.Null(Options.Parse(new[] { "--auto" }).Auto);
+            Assert.Throws<ArgumentNullException>(() => Options.Parse(new[] { "--root" }));
+        }
+    }
+
+    /// <summary>Runs the built launcher under Mono on feeds made by stubs/feed.sh.</summary>
+    public class RunTests
+    {
+        static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory, T = Path.GetTempPath() + Guid.NewGuid().ToString("N") + "/";
+
+        static (int, string) Run(string file, string args)
+        {
+            Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return (p.ExitCode, output);
+        }
+
+        static string Feed(string name, string args)
+        {
+            Assert.Equal(0, Run("bash", Path.Combine(Bin, "../../../../stubs/feed.sh ") + T + name + " " + args).Item1);
+            return T + name + "/";
+        }
+
+        static (int, string) Launch(string root, string feed, string args, string exe = null)
+        {
+            return Run("mono", (exe ?? Path.Combine(Bin, "FreightTrain.Launcher.exe")) + " --root " + T + root + " --feed file://" + feed + " " + args);
+        }
+
+        [Fact]
+        public void InstallsUpdatesAndStartsTheGame()
+        {
+            string feed = Feed("f1", "1.0");
+            (int code, string output) = Launch("r1", feed, "--auto play");
+            Assert.Equal(0, code);
+            Assert.Contains("FreightTrain is running in " + T + "r1/game", output);
+            Assert.Equal("1.0", File.ReadAllText(T + "r1/version.txt"));
+            Feed("f1", "1.1");
+            Launch("r1", feed, "--auto play");
+            Assert.Equal("1.1", File.ReadAllText(T + "r1/version.txt"));
+            // Up to date: the game starts at once, with no download.
+            File.Delete(feed + "game.zip.partaa");
+            Assert.Contains("FreightTrain is running", Launch("r1", feed, "--auto play").Item2);
+        }
+
+        [Fact]
+        public void DamagedDownloadCrashes()
+        {
+            string feed = Feed("f2", "1.0");
+            File.WriteAllText(feed + "manifest.json", Regex.Replace(File.ReadAllText(feed + "manifest.json"), "\"sha256\":\"\\w+\"", "\"sha256\":\"00\""));
+            Assert.Equal(3, Launch("r2", feed, "--auto play").Item1);
+            Assert.Contains("CRASH", File.ReadAllText(T + "r2/launcher.log"));
+            Assert.False(File.Exists(T + "r2/version.txt"));
+        }
+    }
+}
