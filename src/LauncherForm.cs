@@ -52,6 +52,7 @@ namespace FreightTrain.Launcher
         void Loaded()
         {
             Invalidate();
+            if (opt.Shot != null) { Save(opt.Shot); Close(); return; }
             foreach (Hit h in hits) if (h.Id == opt.Auto) h.Click();
         }
 
@@ -72,13 +73,30 @@ namespace FreightTrain.Launcher
             using (FileStream o = File.Create(zip))
                 foreach (string f in m.Parts.Count > 0 ? m.Parts.ConvertAll(p => p.File).ToArray() : new[] { m.File })
                     using (Stream s = w.OpenRead(m.Resolve(f)))
-                        for (int n; (n = s.Read(buf, 0, buf.Length)) > 0; done += n, Ui(Invalidate)) o.Write(buf, 0, n);
+                        for (int n; (n = s.Read(buf, 0, buf.Length)) > 0; Progress()) { o.Write(buf, 0, n); done += n; }
             Check(zip, m.Sha256);
             if (Directory.Exists(game)) Directory.Delete(game, true);
             ZipFile.ExtractToDirectory(zip, game);
             File.WriteAllText(Path.Combine(root, "version.txt"), m.Version);
             File.Delete(zip);
             Ui(Start);
+        }
+
+        /// <summary>Called by the download: the picture of --shot-progress waits for no further bytes.</summary>
+        void Progress()
+        {
+            if (opt.ShotProgress != null && done * 2 >= m.Size) { Invoke(new Action(() => Save(opt.ShotProgress))); opt.ShotProgress = null; }
+            Ui(Invalidate);
+        }
+
+        /// <summary>Saves a PNG of the client area, drawn as the window draws itself.</summary>
+        void Save(string file)
+        {
+            using (Bitmap b = new Bitmap(ClientSize.Width, ClientSize.Height))
+            {
+                using (Graphics g = Graphics.FromImage(b)) Draw(g);
+                b.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+            }
         }
 
         static void Check(string file, string sha256)

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -98,6 +99,15 @@ namespace FreightTrain.Launcher.Tests
             Assert.Equal(3, Launch("r2", feed, "--auto play").Item1);
             Assert.Contains("CRASH", File.ReadAllText(T + "r2/launcher.log"));
             Assert.False(File.Exists(T + "r2/version.txt"));
+        }
+
+        [Fact]
+        public void SavesPicturesOfTheWindow()
+        {
+            string feed = Feed("f3", "1.0");
+            Assert.Equal(0, Launch("r3", feed, "--shot " + T + "a.png").Item1);
+            Launch("r3", feed, "--auto play --shot-progress " + T + "b.png");
+            foreach (string f in new[] { "a", "b" }) using (Image i = Image.FromFile(T + f + ".png")) Assert.Equal(new Size(560, 360), i.Size);
         }
     }
 }
