@@ -13,7 +13,7 @@ using System.Windows.Forms;
 
 namespace FreightTrain.Launcher
 {
-    /// <summary>The launcher's window, drawn by itself: versions, release notes, progress and the button.</summary>
+    /// <summary>The launcher's window. It draws itself.</summary>
     class LauncherForm : Form
     {
         readonly Options opt;
@@ -52,6 +52,7 @@ namespace FreightTrain.Launcher
         void Loaded()
         {
             Invalidate();
+            if (m.LauncherVersion != null && !opt.NoSelfUpdate && !opt.Updated && new Version(m.LauncherVersion) > GetType().Assembly.GetName().Version) { busy = true; Work(SelfUpdate); return; }
             if (opt.Shot != null) { Save(opt.Shot); Close(); return; }
             foreach (Hit h in hits) if (h.Id == opt.Auto) h.Click();
         }
@@ -82,14 +83,13 @@ namespace FreightTrain.Launcher
             Ui(Start);
         }
 
-        /// <summary>Called by the download: the picture of --shot-progress waits for no further bytes.</summary>
+        /// <summary>The download waits for the picture of --shot-progress.</summary>
         void Progress()
         {
             if (opt.ShotProgress != null && done * 2 >= m.Size) { Invoke(new Action(() => Save(opt.ShotProgress))); opt.ShotProgress = null; }
             Ui(Invalidate);
         }
 
-        /// <summary>Saves a PNG of the client area, drawn as the window draws itself.</summary>
         void Save(string file)
         {
             using (Bitmap b = new Bitmap(ClientSize.Width, ClientSize.Height))
@@ -107,14 +107,28 @@ namespace FreightTrain.Launcher
                     throw new Exception("The download is damaged (" + Path.GetFileName(file) + ").");
         }
 
+        void SelfUpdate()
+        {
+            string exe = GetType().Assembly.Location, tmp = exe + ".new";
+            using (WebClient w = new WebClient()) w.DownloadFile(m.Resolve(m.LauncherFile), tmp);
+            Check(tmp, m.LauncherSha256);
+            File.Delete(exe + ".old");
+            File.Move(exe, exe + ".old");
+            File.Move(tmp, exe);
+            Run(exe, string.Join(" ", Array.ConvertAll(opt.Raw, a => "\"" + a + "\"")) + " --updated", "");
+            Ui(Close);
+        }
+
         void Start()
         {
             string game = Path.Combine(root, "game");
-            Process.Start(new ProcessStartInfo(Path.Combine(game, "FreightTrain.exe")) { WorkingDirectory = game, UseShellExecute = false });
+            Run(Path.Combine(game, "FreightTrain.exe"), "", game);
             Close();
         }
 
-        /// <summary>Runs a on the UI thread; its error goes to Program.Crash (Mono would keep it for an EndInvoke).</summary>
+        static void Run(string exe, string args, string dir) { Process.Start(new ProcessStartInfo(exe, args) { WorkingDirectory = dir, UseShellExecute = false }); }
+
+        /// <summary>Runs a on the UI thread; its error goes to Program.Crash (Mono keeps it for EndInvoke).</summary>
         void Ui(Action a) { BeginInvoke(new Action(() => { try { a(); } catch (Exception e) { Application.OnThreadException(e); } })); }
 
         /// <summary>Runs a off the UI thread; its error is raised on the UI thread.</summary>

@@ -14,11 +14,12 @@ namespace FreightTrain.Launcher.Tests
         [Fact]
         public void PartsSkipNonObjectsAndMustAddUpToSize()
         {
-            Manifest m = Parse("{'version':'1','file':'g','size':1000,'parts':[{'file':'a','size':400},7,{'file':'b','size':600}]}");
+            string j = "{'version':'1','file':'g','size':S,'parts':[{'file':'a','size':400},7,{'file':'b','size':600}]}";
+            Manifest m = Parse(j.Replace("S", "1000"));
             Assert.Equal(new[] { "a", "b" }, m.Parts.ConvertAll(p => p.File));
             Assert.Equal("http://h/feed/a", m.Resolve("a").AbsoluteUri);
-            Assert.Contains("don't add up", Assert.ThrowsAny<Exception>(() => Parse("{'version':'1','file':'g','size':999,'parts':[{'file':'a','size':400},{'file':'b','size':600}]}")).Message);
-            Assert.Contains("don't add up", Assert.ThrowsAny<Exception>(() => Parse("{'size':1,'parts':[{'file':'a','size':2}]}")).Message);
+            Assert.Contains("don't add up", Assert.ThrowsAny<Exception>(() => Parse(j.Replace("S", "999"))).Message);
+            Assert.Contains("don't add up", Assert.ThrowsAny<Exception>(() => Parse("{'size':1,'parts':[{'size':2}]}")).Message);
         }
 
         [Fact]
@@ -30,23 +31,20 @@ namespace FreightTrain.Launcher.Tests
         }
 
         [Fact]
-        public void NotesAndLauncherEntry()
+        public void NotesMustBeAListAndTheLauncherEntryIsOptional()
         {
             Manifest m = Parse("{'version':'1','file':'g','notes':'ab'}");
             Assert.Empty(m.Notes);
             Assert.Null(m.LauncherVersion);
-            m = Parse("{'version':'1','file':'g','notes':['a','b'],'launcher':{'version':'2.0','file':'l.exe','sha256':'ff'}}");
-            Assert.Equal(new[] { "a", "b", "2.0", "l.exe", "ff" }, new[] { m.Notes[0], m.Notes[1], m.LauncherVersion, m.LauncherFile, m.LauncherSha256 });
+            Assert.Equal(new[] { "a", "b" }, Parse("{'version':'1','file':'g','notes':['a','b']}").Notes);
         }
 
         [Fact]
-        public void OptionsSkipUnknownAndKeepRaw()
+        public void OptionsSkipUnknownAndAValueFlagGivenLastGetsNull()
         {
-            string[] a = { "--x", "--feed", "F", "--root", "r", "--auto", "play", "--shot", "s", "--shot-progress", "p", "--no-self-update", "--updated" };
-            Options o = Options.Parse(a);
-            Assert.Equal(new[] { "F", Path.GetFullPath("r"), "play", "s", "p" }, new[] { o.Feed, o.Root, o.Auto, o.Shot, o.ShotProgress });
-            Assert.True(o.NoSelfUpdate && o.Updated && o.Raw == a);
-            Assert.Null(Options.Parse(new[] { "--auto" }).Auto);
+            Options o = Options.Parse(new[] { "--x", "--root", "r", "--auto" });
+            Assert.Equal(Path.GetFullPath("r"), o.Root);
+            Assert.Null(o.Auto);
             Assert.Throws<ArgumentNullException>(() => Options.Parse(new[] { "--root" }));
         }
     }
@@ -108,6 +106,18 @@ namespace FreightTrain.Launcher.Tests
             Assert.Equal(0, Launch("r3", feed, "--shot " + T + "a.png").Item1);
             Launch("r3", feed, "--auto play --shot-progress " + T + "b.png");
             foreach (string f in new[] { "a", "b" }) using (Image i = Image.FromFile(T + f + ".png")) Assert.Equal(new Size(560, 360), i.Size);
+        }
+
+        [Fact]
+        public void UpdatesItselfFirst()
+        {
+            string exe = Path.Combine(Bin, "FreightTrain.Launcher.exe"), feed = Feed("f4", "1.0 " + exe + " 99.0"), a = T + "a.exe", b = T + "b.exe";
+            File.Copy(exe, a);
+            File.Copy(exe, b);
+            Assert.Contains("FreightTrain is running", Launch("r4", feed, "--auto play", a).Item2);
+            Assert.True(File.Exists(a + ".old"));
+            Assert.Equal(0, Launch("r5", feed, "--auto play --no-self-update", b).Item1);
+            Assert.False(File.Exists(b + ".old"));
         }
     }
 }
