@@ -1,9 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.IO.Compression;
-using System.Windows.Forms;
 
 namespace FreightTrain.Launcher
 {

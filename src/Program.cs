@@ -1,11 +1,7 @@
 using System;
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
 using System.IO;
-using System.IO.Compression;
 using System.Net;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace FreightTrain.Launcher
