@@ -31,7 +31,7 @@ namespace FreightTrain.Launcher
                     if (h != IntPtr.Zero) { Native.ShowWindow(h, 9); Native.SetForegroundWindow(h); }
                     return;
                 }
-                try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 /*Tls12*/ | 12288 /*Tls13*/); }
+                try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
                 catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } // older .NET has no TLS 1.3
                 ServicePointManager.DefaultConnectionLimit = 8;
 
