@@ -36,16 +36,16 @@ namespace FreightTrain.Launcher
             // add up to "size": 400 + 600 passes with 1000 and fails with 999.
             if (d.TryGetValue("parts", out parts) && parts is System.Collections.IEnumerable)
             {
-                long real = 0;
+                long total = 0;
                 foreach (object o in (System.Collections.IEnumerable)parts)
                 {
                     Dictionary<string, object> p = o as Dictionary<string, object>;
                     if (p == null) continue;
                     Piece piece = new Piece { File = Str(p, "file"), Size = Num(p, "size") };
                     m.Parts.Add(piece);
-                    real += piece.Size;
+                    total += piece.Size;
                 }
-                if (m.Parts.Count > 0 && real != m.Size) throw new Exception("The update server sent an invalid version list (parts don't add up).");
+                if (m.Parts.Count > 0 && total != m.Size) throw new Exception("The update server sent an invalid version list (parts don't add up).");
             }
             // Checked after the parts, so a parts mismatch is reported first.
             if (string.IsNullOrEmpty(m.Version) || string.IsNullOrEmpty(m.File)) throw new Exception("The update server sent an invalid version list.");
